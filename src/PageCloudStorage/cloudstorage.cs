@@ -127,7 +127,7 @@ namespace AppCenter.PageCloudStorage
             }
           
             List<string> fromPath = new List<string>();
-            if (node.Type == CloudFile.FILETYPE.FOLDER)
+            if (node.Type == FILETYPE.FOLDER)
             {
                 List<string> temp = await dataSource.TraverseChildren(node.Path);
                 fromPath.AddRange(temp);
@@ -343,7 +343,7 @@ namespace AppCenter.PageCloudStorage
         //批量下载
         private async void DownFile(CloudFile node)
         {
-            if (node.Type != CloudFile.FILETYPE.FOLDER)
+            if (node.Type != FILETYPE.FOLDER)
             {
                 SaveFileDialog sfd = new SaveFileDialog();
                 sfd.FileName = node.Name;
@@ -431,7 +431,7 @@ namespace AppCenter.PageCloudStorage
 
             foreach (CloudFile node in selectFile)
             {
-                if (node.Type != CloudFile.FILETYPE.FOLDER)
+                if (node.Type != FILETYPE.FOLDER)
                 {
                     remotefile.Add(node.Path);
                 }
@@ -452,7 +452,7 @@ namespace AppCenter.PageCloudStorage
             }
             foreach (CloudFile node in selectFile)
             {
-                if (node.Type != CloudFile.FILETYPE.FOLDER)
+                if (node.Type != FILETYPE.FOLDER)
                 {
                     string path = Path.Combine(dlg.SelectedPath, node.Name);
                     dataSource.DownFile(path, node.Path, true);
@@ -491,7 +491,7 @@ namespace AppCenter.PageCloudStorage
             List<CloudFile> selectFile = dataSource.FileViewList.Where(n => n.Check == true).ToList();
             foreach (CloudFile node in selectFile) 
             {
-                if (node.Type == CloudFile.FILETYPE.FOLDER)
+                if (node.Type == FILETYPE.FOLDER)
                 {
                     List<string> temp = await dataSource.TraverseChildren(node.Path);
                     dels.AddRange(temp);
@@ -593,7 +593,7 @@ namespace AppCenter.PageCloudStorage
             {
                 return;
             }
-            if(node.Type != CloudFile.FILETYPE.FOLDER)
+            if(node.Type != FILETYPE.FOLDER)
             {
                 return;
             }
@@ -769,7 +769,7 @@ namespace AppCenter.PageCloudStorage
                 return;
             }
             CloudFile node = selectFile[0];
-            if (node.Type != CloudFile.FILETYPE.FOLDER)
+            if (node.Type != FILETYPE.FOLDER)
             {
                 return;
             }
@@ -830,7 +830,7 @@ namespace AppCenter.PageCloudStorage
                 string tempFilePath = Path.Combine(tempPath, selectFile[i].Name != null ? selectFile[i].Name : "");
                 try
                 {
-                    if (selectFile[i].Type != CloudFile.FILETYPE.FOLDER)
+                    if (selectFile[i].Type != FILETYPE.FOLDER)
                     {
                         File.Create(tempFilePath).Close();
                     }
@@ -885,7 +885,7 @@ namespace AppCenter.PageCloudStorage
                 List<string> remotefile = new List<string>();
                 foreach (CloudFile file in selectFile)
                 {
-                    if (file.Type != CloudFile.FILETYPE.FOLDER)
+                    if (file.Type != FILETYPE.FOLDER)
                     {
                         remotefile.Add(file.Path);
                     }
@@ -906,7 +906,7 @@ namespace AppCenter.PageCloudStorage
                 }
                 foreach (CloudFile file in selectFile)
                 {
-                    if (file.Type != CloudFile.FILETYPE.FOLDER)
+                    if (file.Type != FILETYPE.FOLDER)
                     {
                         string path = Path.Combine(SelectedPath, file.Name);
                         dataSource.DownFile(path, file.Path, false);
