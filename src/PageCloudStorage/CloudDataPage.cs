@@ -161,8 +161,7 @@ namespace AppCenter.PageCloudStorage
                     AuthenticationRegion = ini.Read("S3", "Region", "us-east-1", path)
                 };
                 client = new AmazonS3Client(new BasicAWSCredentials(ini.Read("S3", "AccessKey", "", path), ini.Read("S3", "SecretKey", "", path)), config);
-                await Flush();
-                initialized = true;
+                initialized = await Flush();
             }
             catch (Exception ex)
             {
@@ -175,10 +174,19 @@ namespace AppCenter.PageCloudStorage
             return initialized;
         }
 
-        /// <summary>从存储重新加载全部文件列表。</summary>
-        public async Task Flush()
+        /// <summary>从存储重新加载全部文件列表；失败时记日志，保留原列表，返回 false。</summary>
+        public async Task<bool> Flush()
         {
-            List<S3Object> objects = await ListObjects("");
+            List<S3Object> objects;
+            try
+            {
+                objects = await ListObjects("");
+            }
+            catch (Exception ex)
+            {
+                AppCenter.Log.LogHelper.Info("Flush:" + ex.ToString());
+                return false;
+            }
             FileList.Clear();
             HashSet<string> paths = new HashSet<string>();
             foreach (S3Object obj in objects)
@@ -192,6 +200,7 @@ namespace AppCenter.PageCloudStorage
                 AddEntry(paths, path, obj.Size ?? 0, obj.LastModified ?? DateTime.Now);
             }
             FlushFileList();
+            return true;
         }
 
         /// <summary>按 CurPath（或当前搜索）重建显示列表，保留各项的勾选状态。</summary>
@@ -238,11 +247,21 @@ namespace AppCenter.PageCloudStorage
             return FileList.Where(f => set.Contains(f.Path)).Sum(f => f.Size);
         }
 
-        /// <summary>目录 path 之下的全部路径，目录自身在内。</summary>
+        /// <summary>目录 path 之下的全部路径，目录自身在内；列举失败时记日志，只返回目录自身。</summary>
         public async Task<List<string>> TraverseChildren(string path)
         {
             List<string> result = new List<string> { path };
-            foreach (S3Object obj in await ListObjects(path.Substring(1)))
+            List<S3Object> objects;
+            try
+            {
+                objects = await ListObjects(path.Substring(1));
+            }
+            catch (Exception ex)
+            {
+                AppCenter.Log.LogHelper.Info("TraverseChildren:" + ex.ToString());
+                return result;
+            }
+            foreach (S3Object obj in objects)
             {
                 string full = "/" + obj.Key;
                 for (int i = full.IndexOf('/', path.Length); i != -1 && i < full.Length - 1; i = full.IndexOf('/', i + 1))

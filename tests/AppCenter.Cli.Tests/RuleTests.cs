@@ -39,7 +39,7 @@ public sealed class RuleTests(CliHarness cli)
               "apps": { "travel": { "platform": "ANDROID", "identifier": "com.example.travel", "artifact": "out/*.apk" } } }
             """);
         cli.WorkDir = Directory.CreateDirectory(Path.Combine(root, "sub")).FullName;
-        string[] args = ["upload", "--insecure", "--key-file", cli.KeyFile, "--version", "9.0.0", "--dry-run", "--json"];
+        string[] args = ["upload", "--app", "travel", "--insecure", "--key-file", cli.KeyFile, "--version", "9.0.0", "--dry-run", "--json"];
 
         var fromConfig = await cli.Run(args);
         var overridden = await cli.Run([.. args, "--identifier", "com.example.missing"]);

@@ -57,20 +57,13 @@ public sealed class CommandContext
     }
 
     /// <summary>
-    /// 按别名取配置里的应用。未给别名且配置里恰好只有一个应用时取它；别名不存在是用法错误。
+    /// 按别名取配置里的应用；未给别名返回 null，别名在配置里不存在是用法错误。
     /// </summary>
     public AppConfig? ResolveApp(string? alias, out string? resolvedAlias)
     {
         resolvedAlias = null;
         if (string.IsNullOrWhiteSpace(alias))
         {
-            if (Config?.Apps.Count == 1)
-            {
-                var only = Config.Apps.First();
-                resolvedAlias = only.Key;
-                return only.Value;
-            }
-
             return null;
         }
 
