@@ -14,6 +14,9 @@ public sealed class CliHarness : IAsyncLifetime
 {
     public const string Key = "ak_local_smart_travel_ci";
 
+    /// <summary>The seeded Android app of smart-travel, named on the command line.</summary>
+    public static readonly string[] Travel = ["--project", "smart-travel", "--platform", "android", "--identifier", "com.example.travel"];
+
     private WebApplication? _app;
 
     public string ApiUrl { get; private set; } = string.Empty;

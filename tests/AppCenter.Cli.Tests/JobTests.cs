@@ -7,16 +7,14 @@ namespace AppCenter.Cli.Tests;
 [Collection("cli")]
 public sealed class JobTests(CliHarness cli)
 {
-    private static readonly string[] Travel = ["--project", "smart-travel", "--platform", "android", "--identifier", "com.example.travel"];
-
     [Fact]
     public async Task Upload_creates_a_draft_then_reuses_it_and_replaces_the_artifact()
     {
         cli.NewWorkDir();
         var apk = cli.Artifact("app-release.apk");
 
-        var first = await cli.Run(cli.Server(["upload", apk, .. Travel, "--version", "2.0.0", "--changelog", "首发", "--json"]));
-        var second = await cli.Run(cli.Server(["upload", apk, .. Travel, "--version", "2.0.0", "--json"]));
+        var first = await cli.Run(cli.Server(["upload", apk, .. CliHarness.Travel, "--version", "2.0.0", "--changelog", "首发", "--json"]));
+        var second = await cli.Run(cli.Server(["upload", apk, .. CliHarness.Travel, "--version", "2.0.0", "--json"]));
 
         Assert.Equal(0, first.Code);
         using var one = JsonDocument.Parse(first.Out);
@@ -29,7 +27,7 @@ public sealed class JobTests(CliHarness cli)
         Assert.True(two.RootElement.GetProperty("replacedExistingArtifact").GetBoolean());
         Assert.Equal(one.RootElement.GetProperty("releaseId").GetString(), two.RootElement.GetProperty("releaseId").GetString());
 
-        var list = await cli.Run(cli.Server(["release", "list", .. Travel, "--version", "2.0.0"]));
+        var list = await cli.Run(cli.Server(["release", "list", .. CliHarness.Travel, "--version", "2.0.0"]));
         Assert.Contains("产物 1", list.Out);
     }
 
@@ -48,8 +46,8 @@ public sealed class JobTests(CliHarness cli)
     [Fact]
     public async Task Release_list_marks_the_newest_published_release_and_filters_by_status()
     {
-        var all = await cli.Run(cli.Server(["release", "list", .. Travel]));
-        var withdrawn = await cli.Run(cli.Server(["release", "list", .. Travel, "--status", "WITHDRAWN", "--json"]));
+        var all = await cli.Run(cli.Server(["release", "list", .. CliHarness.Travel]));
+        var withdrawn = await cli.Run(cli.Server(["release", "list", .. CliHarness.Travel, "--status", "WITHDRAWN", "--json"]));
 
         Assert.Equal(0, all.Code);
         Assert.Matches(@"1\.1\.0\s+Published.*★最新", all.Out);

@@ -10,8 +10,6 @@ namespace AppCenter.Cli.Tests;
 [Collection("cli")]
 public sealed class RuleTests(CliHarness cli)
 {
-    private static readonly string[] Travel = ["--project", "smart-travel", "--platform", "android", "--identifier", "com.example.travel"];
-
     [Fact]
     public void Command_args_keep_switches_apart_from_values()
     {
@@ -63,8 +61,8 @@ public sealed class RuleTests(CliHarness cli)
         var plainHttp = await cli.Run("apps", "--api", cli.ApiUrl, "--key-file", cli.KeyFile);
         var badKey = await cli.Run("apps", "--api", cli.ApiUrl, "--insecure", "--key-file", "bad.key");
         var otherProject = await cli.Run(cli.Server("apps", "--project", "demo-shop"));
-        var published = await cli.Run(cli.Server(["upload", apk, .. Travel, "--version", "1.1.0"]));
-        var noVersion = await cli.Run(cli.Server(["upload", apk, .. Travel]));
+        var published = await cli.Run(cli.Server(["upload", apk, .. CliHarness.Travel, "--version", "1.1.0"]));
+        var noVersion = await cli.Run(cli.Server(["upload", apk, .. CliHarness.Travel]));
         var unreachable = await cli.Run("apps", "--api", "http://127.0.0.1:9", "--insecure", "--key-file", cli.KeyFile);
         var noPlatform = await cli.Run(cli.Server(["upload", cli.Artifact("a.zip"), "--project", "smart-travel"]));
 
@@ -85,8 +83,8 @@ public sealed class RuleTests(CliHarness cli)
         cli.NewWorkDir();
         var apk = cli.Artifact("dry.apk");
 
-        var dry = await cli.Run(cli.Server(["upload", apk, .. Travel, "--version", "3.0.0", "--dry-run"]));
-        var list = await cli.Run(cli.Server(["release", "list", .. Travel, "--version", "3.0.0", "--json"]));
+        var dry = await cli.Run(cli.Server(["upload", apk, .. CliHarness.Travel, "--version", "3.0.0", "--dry-run"]));
+        var list = await cli.Run(cli.Server(["release", "list", .. CliHarness.Travel, "--version", "3.0.0", "--json"]));
 
         Assert.Equal(0, dry.Code);
         Assert.Contains("预检通过", dry.Out);
@@ -99,12 +97,12 @@ public sealed class RuleTests(CliHarness cli)
     {
         cli.NewWorkDir();
         var apk = cli.Artifact("c.apk");
-        var twoSources = await cli.Run(cli.Server(["upload", apk, .. Travel, "--version", "4", "--changelog", "x", "--changelog-from-git"]));
-        var takeLow = await cli.Run(cli.Server(["release", "list", .. Travel, "--take", "0"]));
-        var takeHigh = await cli.Run(cli.Server(["release", "list", .. Travel, "--take", "201"]));
-        var badStatus = await cli.Run(cli.Server(["release", "list", .. Travel, "--status", "live"]));
+        var twoSources = await cli.Run(cli.Server(["upload", apk, .. CliHarness.Travel, "--version", "4", "--changelog", "x", "--changelog-from-git"]));
+        var takeLow = await cli.Run(cli.Server(["release", "list", .. CliHarness.Travel, "--take", "0"]));
+        var takeHigh = await cli.Run(cli.Server(["release", "list", .. CliHarness.Travel, "--take", "201"]));
+        var badStatus = await cli.Run(cli.Server(["release", "list", .. CliHarness.Travel, "--status", "live"]));
         var badPlatform = await cli.Run(cli.Server(["release", "list", "--project", "smart-travel", "--platform", "linux", "--identifier", "x"]));
-        var unknownAlias = await cli.Run(cli.Server(["upload", apk, .. Travel, "--app", "ios"]));
+        var unknownAlias = await cli.Run(cli.Server(["upload", apk, .. CliHarness.Travel, "--app", "ios"]));
         File.WriteAllText(Path.Combine(cli.WorkDir, ".appcenter.json"), """{ "project": "smart-travel", "apps": { "a": { "Token": "x" } } }""");
         var forbidden = await cli.Run(cli.Server("apps"));
 

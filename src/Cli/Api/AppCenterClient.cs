@@ -171,7 +171,8 @@ public sealed class AppCenterClient : IDisposable
     {
         var parts = pairs.Where(p => !string.IsNullOrWhiteSpace(p.Value))
             .Select(p => $"{p.Name}={Uri.EscapeDataString(p.Value!)}");
-        return "?" + string.Join('&', parts);
+        var query = string.Join('&', parts);
+        return query.Length == 0 ? string.Empty : "?" + query;
     }
 
     /// <summary>边读边发并报告进度的文件内容。</summary>
