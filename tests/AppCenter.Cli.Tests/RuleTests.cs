@@ -2,6 +2,9 @@ using System.Diagnostics;
 using System.Text.Json;
 using AppCenter.Cli.Cli;
 using AppCenter.Cli.Metadata;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace AppCenter.Cli.Tests;
@@ -75,6 +78,29 @@ public sealed class RuleTests(CliHarness cli)
         Assert.Equal(4, noVersion.Code);
         Assert.Equal(5, unreachable.Code);
         Assert.Equal(2, noPlatform.Code);
+    }
+
+    [Fact]
+    public async Task A_server_sha256_that_differs_from_the_file_is_exit_5_unless_no_verify()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var server = builder.Build();
+        server.MapPost("/api/app/ci/upload-release", async (HttpRequest request) =>
+        {
+            var form = await request.ReadFormAsync();
+            return Results.Ok(new { fileName = form.Files[0].FileName, size = form.Files[0].Length, sha256 = "00", status = "Draft" });
+        });
+        await server.StartAsync();
+        cli.NewWorkDir();
+        string[] args = ["upload", cli.Artifact("v.apk"), .. CliHarness.Travel, "--version", "5", "--api", server.Urls.First(), "--insecure", "--key-file", cli.KeyFile];
+
+        var verified = await cli.Run(args);
+        var unverified = await cli.Run([.. args, "--no-verify"]);
+
+        Assert.Equal(5, verified.Code);
+        Assert.Contains("SHA256", verified.Err);
+        Assert.Equal(0, unverified.Code);
     }
 
     [Fact]
