@@ -193,9 +193,9 @@ namespace AppCenter.PageCloudStorage
             {
                 string path = "/" + obj.Key;
                 // 只作为前缀出现的上级目录也要列出
-                for (int i = path.IndexOf('/', 1); i != -1 && i < path.Length - 1; i = path.IndexOf('/', i + 1))
+                foreach (string folder in FoldersBetween("/", path))
                 {
-                    AddEntry(paths, path.Substring(0, i + 1), 0, obj.LastModified ?? DateTime.Now);
+                    AddEntry(paths, folder, 0, obj.LastModified ?? DateTime.Now);
                 }
                 AddEntry(paths, path, obj.Size ?? 0, obj.LastModified ?? DateTime.Now);
             }
@@ -251,6 +251,7 @@ namespace AppCenter.PageCloudStorage
         public async Task<List<string>> TraverseChildren(string path)
         {
             List<string> result = new List<string> { path };
+            HashSet<string> seen = new HashSet<string> { path };
             List<S3Object> objects;
             try
             {
@@ -264,17 +265,7 @@ namespace AppCenter.PageCloudStorage
             foreach (S3Object obj in objects)
             {
                 string full = "/" + obj.Key;
-                for (int i = full.IndexOf('/', path.Length); i != -1 && i < full.Length - 1; i = full.IndexOf('/', i + 1))
-                {
-                    if (!result.Contains(full.Substring(0, i + 1)))
-                    {
-                        result.Add(full.Substring(0, i + 1));
-                    }
-                }
-                if (!result.Contains(full))
-                {
-                    result.Add(full);
-                }
+                result.AddRange(FoldersBetween(path, full).Concat(new[] { full }).Where(seen.Add));
             }
             return result;
         }
@@ -611,6 +602,15 @@ namespace AppCenter.PageCloudStorage
             return ascending.Value
                 ? folders.ThenBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase)
                 : folders.ThenByDescending(f => f.Name, StringComparer.CurrentCultureIgnoreCase);
+        }
+
+        /// <summary>dir 与 path 之间的各级目录："/" 到 "/a/b/c.txt" 为 "/a/"、"/a/b/"，不含 path 自身。</summary>
+        private static IEnumerable<string> FoldersBetween(string dir, string path)
+        {
+            for (int i = path.IndexOf('/', dir.Length); i != -1 && i < path.Length - 1; i = path.IndexOf('/', i + 1))
+            {
+                yield return path.Substring(0, i + 1);
+            }
         }
 
         private static bool IsUnder(string path, string dir)

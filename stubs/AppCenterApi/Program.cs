@@ -62,6 +62,7 @@ namespace AppCenter.Stubs.Api
                 bytes = buffer.ToArray();
             }
 
+            var sha256 = Convert.ToHexString(SHA256.HashData(bytes));
             var dryRun = bool.TryParse(form["dryRun"], out var dry) && dry;
             int? versionCode = int.TryParse(form["versionCode"], out var code) ? code : null;
             var versionName = Field(form, "versionName");
@@ -107,7 +108,7 @@ namespace AppCenter.Stubs.Api
                     {
                         FileName = file.FileName,
                         Size = bytes.LongLength,
-                        Sha256 = Convert.ToHexString(SHA256.HashData(bytes)),
+                        Sha256 = sha256,
                         Content = bytes,
                     };
                     release.Artifacts.Add(artifact);
@@ -127,7 +128,7 @@ namespace AppCenter.Stubs.Api
                     artifactId = artifact?.Id,
                     fileName = file.FileName,
                     size = bytes.LongLength,
-                    sha256 = Convert.ToHexString(SHA256.HashData(bytes)),
+                    sha256,
                     replacedExistingArtifact = replaced,
                     apiKeyName = key!.Name,
                     nextStep = dryRun ? "去掉 --dry-run 正式上传" : "在管理后台「版本」页点「发布」",
