@@ -144,7 +144,7 @@ namespace AppCenter.PageCloudStorage
         }
 
         /// <summary>
-        /// 读取 CloudStorage.ini 的 [S3] 节，建立客户端并加载文件列表；失败只记日志，页面保持为空。
+        /// 读取 CloudStorage.ini 的 [S3] 节，建立客户端并加载文件列表；列表加载失败只记日志，刷新时再试。
         /// </summary>
         public async Task Init()
         {
@@ -161,7 +161,8 @@ namespace AppCenter.PageCloudStorage
                     AuthenticationRegion = ini.Read("S3", "Region", "us-east-1", path)
                 };
                 client = new AmazonS3Client(new BasicAWSCredentials(ini.Read("S3", "AccessKey", "", path), ini.Read("S3", "SecretKey", "", path)), config);
-                initialized = await Flush();
+                initialized = true;
+                await Flush();
             }
             catch (Exception ex)
             {

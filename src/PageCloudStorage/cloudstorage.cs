@@ -263,7 +263,7 @@ namespace AppCenter.PageCloudStorage
                 try
                 {
                     FileInfo fileInfo = new FileInfo(path);
-                    if (fileInfo.Attributes == FileAttributes.Directory)
+                    if ((fileInfo.Attributes & FileAttributes.Directory) == FileAttributes.Directory)
                     {
                         dir.Add(path + "\\");
                         if (TraverseRoot(new DirectoryInfo(path), files))
