@@ -366,7 +366,7 @@ namespace AppCenter.PageCloudStorage
             RunDownload(info);
         }
 
-        /// <summary>暂停：下载记下已写入的位置，继续时从这里断点续传。</summary>
+        /// <summary>暂停：取消正在进行的传输，继续时由 Start 决定从哪里接着传。</summary>
         public void Stop(WorkFile info)
         {
             if (info.State != WorkFile.STATE.WORK)
@@ -374,7 +374,6 @@ namespace AppCenter.PageCloudStorage
                 return;
             }
             info.State = WorkFile.STATE.STOP;
-            info.StopPos = info.WorkSize;
             info.Token.Cancel();
             info.SpeedStr = "已暂停";
         }

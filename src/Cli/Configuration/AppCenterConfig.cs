@@ -17,12 +17,7 @@ public sealed class AppCenterConfig
         "apiKey", "key", "token",
     };
 
-    private static readonly JsonSerializerOptions Options = new()
-    {
-        PropertyNameCaseInsensitive = true,
-        ReadCommentHandling = JsonCommentHandling.Skip,
-        AllowTrailingCommas = true,
-    };
+    private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
 
     public string? ApiUrl { get; set; }
 
