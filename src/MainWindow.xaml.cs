@@ -371,12 +371,14 @@ namespace AppCenter
             }
 
             // 将图标写入资源管理器
+            rsg.Close();
             strItem = @"Software\Microsoft\Windows\CurrentVersion\Explorer\MyComputer\NameSpace\" + Id.ToString("B");
             rsg = Registry.CurrentUser.CreateSubKey(strItem);
             rsg.SetValue("", "星河云盘");
             AppCenter.Log.LogHelper.Info("CreateShortIcon: CreateSubKey " + strItem);
 
             // 配置图标相关信息
+            rsg.Close();
             strItem = @"CLSID\" + Id.ToString("B");
             rsg = Registry.ClassesRoot.CreateSubKey(strItem);
             rsg.SetValue("", "星河云盘");
@@ -385,6 +387,7 @@ namespace AppCenter
             rsg.SetValue("System.ItemAuthors", "双击运行星河云盘");
             rsg.SetValue("TileInfo", "prop:System.ItemAuthors");
 
+            rsg.Close();
             strItem = @"CLSID\" + Id.ToString("B") + @"\DefaultIcon";
             rsg = Registry.ClassesRoot.CreateSubKey(strItem);
             // The icon path is taken from the running executable's folder, so the entry follows
@@ -393,9 +396,10 @@ namespace AppCenter
             rsg.SetValue("", str);
             AppCenter.Log.LogHelper.Info("CreateShortIcon: DefaultIcon " + str);
 
+            rsg.Close();
             strItem = @"CLSID\" + Id.ToString("B") + @"\Shell\Open\Command";
             rsg = Registry.ClassesRoot.CreateSubKey(strItem);
-            rsg.SetValue("", System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName ?? "");
+            rsg.SetValue("", "\"" + System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName + "\"");
             AppCenter.Log.LogHelper.Info("CreateShortIcon: Command " + System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
             rsg.Close();
             AppCenter.Log.LogHelper.Info("CreateShortIcon: Command rsg.Close()");
@@ -455,6 +459,7 @@ namespace AppCenter
             // Closing fires OnClosed, which closes the other windows. Environment.Exit then ends
             // any threads still running.
             this.Close();
+            trayIconDisk.Dispose();
 
             try
             {
@@ -556,7 +561,7 @@ namespace AppCenter
             AppCenter.Log.LogHelper.Info(uri);
 
             //create a http client
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
             //http response
             HttpResponseMessage response = new HttpResponseMessage();
             try
@@ -577,6 +582,7 @@ namespace AppCenter
 
             //返回的信息
             string restStr = await response.Content.ReadAsStringAsync();
+            response.Dispose();
             AppCenter.Log.LogHelper.Info("返回信息:" + restStr);
 
             JObject ro;

@@ -54,7 +54,7 @@ class ReportManager
     private async void PostData(string Body, string MD5)
     {
         string uri = "https://report.example/commonReport/report";
-        var client = new System.Net.Http.HttpClient();
+        using var client = new System.Net.Http.HttpClient();
         System.Net.Http.HttpResponseMessage response = new System.Net.Http.HttpResponseMessage();
         try
         {
@@ -75,6 +75,7 @@ class ReportManager
         }
 
         string result = await response.Content.ReadAsStringAsync();
+        response.Dispose();
     }
     public void ReportData(int ReportType, string code)
     {

@@ -98,6 +98,7 @@ namespace AppCenter.PageCloudStorage
                 // rounds up inside the lower band, so 1048575 gives "1024.0KB". A negative size
                 // falls into the first band as plain bytes.
                 size = value;
+                OnPropertyChanged("Size");
                 if(size < 1024)
                 {
                     SizeStr = String.Format("{0}B",size);

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.Windows.Threading;
 
@@ -280,6 +281,10 @@ namespace AppCenter.PageCloudStorage
                 }
                 catch (System.Exception)
                 {
+                    MsgBox prompt = new MsgBox();
+                    prompt.Owner = System.Windows.Application.Current.MainWindow;
+                    prompt.SetContent("无法读取：" + path);
+                    prompt.ShowDialog();
                 }
             }
 
@@ -312,6 +317,9 @@ namespace AppCenter.PageCloudStorage
             }
         }
 
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool GetDiskFreeSpaceEx(string lpDirectoryName, out ulong lpFreeBytesAvailable, out ulong lpTotalNumberOfBytes, out ulong lpTotalNumberOfFreeBytes);
+
         public long GetHardDiskFreeSpace(string diskName)
         {
             long freeSpace = 0;
@@ -323,6 +331,10 @@ namespace AppCenter.PageCloudStorage
                     freeSpace = item.TotalFreeSpace;
                     break;
                 }
+            }
+            if (freeSpace == 0 && GetDiskFreeSpaceEx(diskName.TrimEnd('\\') + "\\", out ulong available, out ulong total, out ulong totalFree))
+            {
+                freeSpace = (long)totalFree;
             }
             return freeSpace;
         }
@@ -387,7 +399,7 @@ namespace AppCenter.PageCloudStorage
                     {
                         continue;
                     }
-                    string localName = remoteName.Substring(1);
+                    string localName = remoteName.Substring(node.Path.LastIndexOf('/', node.Path.Length - 2) + 1);
                     //FOLDER
                     if (remoteName[remoteName.Length - 1] == '/')
                     {
@@ -466,7 +478,7 @@ namespace AppCenter.PageCloudStorage
                         {
                             continue;
                         }
-                        string localName = remoteName.Substring(1);
+                        string localName = remoteName.Substring(node.Path.LastIndexOf('/', node.Path.Length - 2) + 1);
                         //FOLDER
                         if (remoteName[remoteName.Length - 1] == '/')
                         {
@@ -922,7 +934,7 @@ namespace AppCenter.PageCloudStorage
                             }
                             if (remoteName[remoteName.Length - 1] == '/')//FOLDER
                             {
-                                string foldername = remoteName.Substring(dataSource.CurPath.Length);
+                                string foldername = remoteName.Substring(file.Path.LastIndexOf('/', file.Path.Length - 2) + 1);
                                 int index1 = foldername.LastIndexOf("/");
                                 foldername = foldername.Substring(0, index1);
                                 foldername = foldername.Replace('/', '\\');
@@ -934,7 +946,7 @@ namespace AppCenter.PageCloudStorage
                                 continue;
                             }
 
-                            string localName = remoteName.Substring(dataSource.CurPath.Length);
+                            string localName = remoteName.Substring(file.Path.LastIndexOf('/', file.Path.Length - 2) + 1);
                             localName = localName.Replace('/', '\\');
                             string filename = Path.Combine(SelectedPath, localName);
                             dataSource.DownFile(filename, remoteName, false);
@@ -1277,17 +1289,27 @@ namespace AppCenter.PageCloudStorage
             List<string> files = new List<string>();
             foreach (string path in dropfiles)
             {
-                FileInfo fileInfo = new FileInfo(path);
-                if (fileInfo.Attributes == FileAttributes.Directory)
+                try
                 {
-                    dir.Add(path + "\\");
-                    if (TraverseRoot(new DirectoryInfo(path), files))
+                    FileInfo fileInfo = new FileInfo(path);
+                    if ((fileInfo.Attributes & FileAttributes.Directory) == FileAttributes.Directory)
                     {
-                        continue;
+                        dir.Add(path + "\\");
+                        if (TraverseRoot(new DirectoryInfo(path), files))
+                        {
+                            continue;
+                        }
+                        break;
                     }
-                    break;
+                    files.Add(path);
                 }
-                files.Add(path);
+                catch (System.Exception)
+                {
+                    MsgBox prompt = new MsgBox();
+                    prompt.Owner = System.Windows.Application.Current.MainWindow;
+                    prompt.SetContent("无法读取：" + path);
+                    prompt.ShowDialog();
+                }
             }
 
             if (files.Count > 50)
