@@ -619,7 +619,7 @@ namespace AppCenter.PageCloudStorage
         }
 
         /// <summary>"/a/b/" 与 "/a/b.txt" 的上级都是 "/a/"。</summary>
-        private static string Parent(string path)
+        internal static string Parent(string path)
         {
             return path.Substring(0, path.LastIndexOf('/', path.Length - 2) + 1);
         }

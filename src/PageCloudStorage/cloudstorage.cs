@@ -332,7 +332,7 @@ namespace AppCenter.PageCloudStorage
                     break;
                 }
             }
-            if (freeSpace == 0 && GetDiskFreeSpaceEx(diskName.TrimEnd('\\') + "\\", out ulong available, out ulong total, out ulong totalFree))
+            if (freeSpace == 0 && GetDiskFreeSpaceEx(diskName.TrimEnd('\\') + "\\", out _, out _, out ulong totalFree))
             {
                 freeSpace = (long)totalFree;
             }
@@ -399,7 +399,7 @@ namespace AppCenter.PageCloudStorage
                     {
                         continue;
                     }
-                    string localName = remoteName.Substring(node.Path.LastIndexOf('/', node.Path.Length - 2) + 1);
+                    string localName = remoteName.Substring(CloudDataPage.Parent(node.Path).Length);
                     //FOLDER
                     if (remoteName[remoteName.Length - 1] == '/')
                     {
@@ -478,7 +478,7 @@ namespace AppCenter.PageCloudStorage
                         {
                             continue;
                         }
-                        string localName = remoteName.Substring(node.Path.LastIndexOf('/', node.Path.Length - 2) + 1);
+                        string localName = remoteName.Substring(CloudDataPage.Parent(node.Path).Length);
                         //FOLDER
                         if (remoteName[remoteName.Length - 1] == '/')
                         {
@@ -934,7 +934,7 @@ namespace AppCenter.PageCloudStorage
                             }
                             if (remoteName[remoteName.Length - 1] == '/')//FOLDER
                             {
-                                string foldername = remoteName.Substring(file.Path.LastIndexOf('/', file.Path.Length - 2) + 1);
+                                string foldername = remoteName.Substring(CloudDataPage.Parent(file.Path).Length);
                                 int index1 = foldername.LastIndexOf("/");
                                 foldername = foldername.Substring(0, index1);
                                 foldername = foldername.Replace('/', '\\');
@@ -946,7 +946,7 @@ namespace AppCenter.PageCloudStorage
                                 continue;
                             }
 
-                            string localName = remoteName.Substring(file.Path.LastIndexOf('/', file.Path.Length - 2) + 1);
+                            string localName = remoteName.Substring(CloudDataPage.Parent(file.Path).Length);
                             localName = localName.Replace('/', '\\');
                             string filename = Path.Combine(SelectedPath, localName);
                             dataSource.DownFile(filename, remoteName, false);
